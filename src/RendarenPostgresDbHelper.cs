@@ -228,7 +228,7 @@ namespace TalveNor.Postgres
             return helper.AddInParam(parameterName, NpgsqlTypes.NpgsqlDbType.Bytea, value: value, useDbNullIfNull: useDbNullIfNull);
         }
 
-        public static T AddTimestampInParam<T>(this DbHelper<T> helper, string parameterName, System.Byte[] value, bool useDbNullIfNull = UseDbNullIfnull) where T : DbHelper<T>
+        public static T AddTimestampInParam<T>(this DbHelper<T> helper, string parameterName, System.DateTime? value, bool useDbNullIfNull = UseDbNullIfnull) where T : DbHelper<T>
         {
             return helper.AddInParam(parameterName, NpgsqlTypes.NpgsqlDbType.Timestamp, value: value, useDbNullIfNull: useDbNullIfNull);
         }
