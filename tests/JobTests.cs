@@ -69,7 +69,7 @@ namespace TalveNor.Tests
         public void NullWithoutDbNullIsNotSent()
         {
             DbHelper helper = Helper("select @a").AddInParam("@a", NpgsqlDbType.Text, null, useDbNullIfNull: false);
-            Assert.ThrowsAny<Exception>(() => helper.ExecuteScalar());
+            Assert.Throws<InvalidOperationException>(() => helper.ExecuteScalar());
         }
 
         [Fact]
