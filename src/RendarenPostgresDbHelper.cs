@@ -73,9 +73,9 @@ namespace TalveNor.Postgres
         public string OnSetText(string cmdText)
         {
             if (!AutoLowerCase) return cmdText;
-            // This lowers the whole text, string literals included, so 'ABC' in the SQL reaches
-            // the server as 'abc'.
-            return cmdText.ToLower();
+            // Only the text outside 'string literals' and "quoted names" is lowered, so 'ABC' in
+            // the SQL reaches the server as 'ABC'.
+            return System.Text.RegularExpressions.Regex.Replace(cmdText, "'[^']*'|\"[^\"]*\"|[^'\"]+", m => m.Value[0] == '\'' || m.Value[0] == '"' ? m.Value : m.Value.ToLower());
         }
     }
 

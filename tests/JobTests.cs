@@ -43,14 +43,16 @@ namespace TalveNor.Tests
         }
 
         [Theory]
-        [InlineData(true, "abc", "@val")]
-        [InlineData(false, "ABC", "@Val")]
+        [InlineData(true, "select 'It''s', \"Tab\".x from \"Tab\"", "@val")]
+        [InlineData(false, "SELECT 'It''s', \"Tab\".X FROM \"Tab\"", "@Val")]
         public void AutoLowerCaseFoldsTextAndNames(bool autoLowerCase, string text, string name)
         {
-            DbHelper helper = new DbHelperFactory(Connection).UsePostgresql(autoLowerCase).CreateDbHelper("select 'ABC' || @Val");
+            DbHelperFactory factory = new DbHelperFactory(Connection).UsePostgresql(autoLowerCase);
+            DbHelper helper = factory.CreateDbHelper("select 'ABC' || @Val");
             helper.AddInParam("@Val", NpgsqlDbType.Text, "");
-            Assert.Equal(text, helper.ExecuteScalar());
+            Assert.Equal("ABC", helper.ExecuteScalar());
             Assert.Equal(name, helper.Parameters[0].ParameterName);
+            Assert.Equal(text, factory.Provider.OnSetText("SELECT 'It''s', \"Tab\".X FROM \"Tab\""));
         }
 
         [Fact]
