@@ -156,12 +156,12 @@ namespace TalveNor.Postgres
         /// </summary>
         public static T AutoMapStructParam<T, TValue>(this DbHelper<T> helper, string parameterName, System.Collections.Generic.IEnumerable<TValue> value, bool enumToInt = true, params string[] skips) where T : DbHelper<T>
         {
-            return (T)new StructParameterConstructor<T, TValue>(parameterName: parameterName, helper: helper).AutoMap(enumToInt: enumToInt, skips: skips).FinishMap(value: value);
+            return new StructParameterConstructor<T, TValue>(parameterName: parameterName, helper: helper).AutoMap(enumToInt: enumToInt, skips: skips).FinishMap(value: value);
         }
 
         public static T AutoMapStructParam<T>(this DbHelper<T> helper, string parameterName, System.Collections.Generic.IEnumerable<object> value, bool enumToInt = true, params string[] skips) where T : DbHelper<T>
         {
-            return (T)new StructParameterConstructor<T, object>(parameterName: parameterName, helper: helper).AutoMap(enumToInt: enumToInt, skips: skips).FinishMap(value: value);
+            return new StructParameterConstructor<T, object>(parameterName: parameterName, helper: helper).AutoMap(enumToInt: enumToInt, skips: skips).FinishMap(value: value);
         }
 
 
