@@ -111,7 +111,7 @@ namespace TalveNor.Postgres
         {
             return helper.AddParam(new NpgsqlParameter() { ParameterName = parameterName, NpgsqlDbType = dbType, Direction = System.Data.ParameterDirection.Output });
         }
-        public static T AddOutParam<T>(this DbHelper<T> helper, string parameterName, NpgsqlTypes.NpgsqlDbType dbType, System.Int32 size) where T : DbHelper<T>
+        public static T AddOutParam<T>(this DbHelper<T> helper, string parameterName, NpgsqlTypes.NpgsqlDbType dbType, int size) where T : DbHelper<T>
         {
             return helper.AddParam(new NpgsqlParameter() { ParameterName = parameterName, Size = size, NpgsqlDbType = dbType, Direction = System.Data.ParameterDirection.Output });
         }
